@@ -1,0 +1,6 @@
+namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
+{
+    public class ExchangeWebservicesSimpleSettings : ExchangeWebservicesSettings
+    {
+    }
+}
