@@ -1,6 +1,5 @@
 using BravaLor.Datasources.ExchangeWebServices.RUS2015;
 using BravaLor.Datasources.RUS2015;
-using BravaLor.Datasources.RUS2015.Data;
 using BravaLor.Datasources.RUS2015.Exceptions;
 using BravaLor.Datasources.RUS2015.Interface;
 using BravaLor.Datasources.RUS2015.Support;

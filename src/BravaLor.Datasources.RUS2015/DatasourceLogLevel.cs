@@ -1,0 +1,12 @@
+namespace BravaLor.Datasources.RUS2015
+{
+    public enum DatasourceLogLevel
+    {
+        Usertrace,
+        Debug,
+        Information,
+        Info = Information,
+        Warning,
+        Error
+    }
+}

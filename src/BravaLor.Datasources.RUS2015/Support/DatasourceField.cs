@@ -1,0 +1,9 @@
+namespace BravaLor.Datasources.RUS2015.Support
+{
+    public class DatasourceField
+    {
+        public string FieldLabel { get; set; }
+        public DatasourceFieldType FieldType { get; set; }
+        public string Identifier { get; set; }
+    }
+}
