@@ -33,7 +33,8 @@ namespace BravaLor.Datasources.ExchangeWebServices.Tests
                     "Contacts": [
                       { "FullName": "Bert Jansen", "PhoneNumbers": { "BusinessPhone": "020 1", "MobilePhone": "06 2" } },
                       { "FullName": "Dirk Smit" },
-                      { "FullName": "Eva Bakker", "PhoneNumbers": { "HomePhone": "030 3" } } ],
+                      { "FullName": "Eva Bakker", "PhoneNumbers": { "HomePhone": "030 3" } },
+                      { "CompanyName": "Garage Oost", "PhoneNumbers": { "CompanyMainPhone": "020 6" } } ],
                     "Folders": [ { "DisplayName": "Suppliers",
                       "Contacts": [ { "CompanyName": "Garage West", "PhoneNumbers": { "CompanyMainPhone": "020 4" } } ],
                       "Folders": [ { "DisplayName": "Tyres", "Contacts": [ { "FullName": "Frank Visser", "PhoneNumbers": { "CarPhone": "06 5" } } ], "Folders": [] } ] } ] } }
@@ -69,13 +70,13 @@ namespace BravaLor.Datasources.ExchangeWebServices.Tests
             var records = readAll(datasource);
 
             Assert.Equal(new[] { "DisplayName", "StoreId", "EntryId", "OwaUrl", "PhoneLabel", "PhoneNumber" }, JArray.Parse(datasource.AutoCreateFields()).Select(f => (string)f["Identifier"]));
-            Assert.Equal(3, datasource.GetTotalRecords());
-            Assert.Equal(new[] { "Bert Jansen BusinessPhone 020 1", "Bert Jansen MobilePhone 06 2", "Eva Bakker HomePhone 030 3" }, records.Select(r => $"{r["DisplayName"]} {r["PhoneLabel"]} {r["PhoneNumber"]}"));
+            Assert.Equal(4, datasource.GetTotalRecords());
+            Assert.Equal(new[] { "Bert Jansen BusinessPhone 020 1", "Bert Jansen MobilePhone 06 2", "Eva Bakker HomePhone 030 3", "Garage Oost CompanyMainPhone 020 6" }, records.Select(r => $"{r["DisplayName"]} {r["PhoneLabel"]} {r["PhoneNumber"]}"));
             Assert.Equal("0000000038A1BB1005E5101AA1BB08002B2A56C20000454D534D44422E444C4C00000000000000001B55FA20AA6611CD9BC800AA002FC45A0C000000" + hex("mail.example.com") + "00" + hex("/o=Example/cn=anna") + "00", records[0]["StoreId"]);
             Assert.Equal(Convert.ToHexString(Encoding.UTF8.GetBytes("Contacts/2")), records[2]["EntryId"]);
             Assert.True(datasource.FinishedReading);
             Assert.Contains("2 Exchange service endpoint initialized at Url=" + EwsUrl, logs);
-            Assert.Contains("Read contact item 3/3", progress);
+            Assert.Contains("Read contact item 4/4", progress);
         }
 
         [Fact]
@@ -85,8 +86,22 @@ namespace BravaLor.Datasources.ExchangeWebServices.Tests
 
             var records = readAll(new ConvertIDatasourceToDelphiComDll(new ExchangeWebservicesSimpleDatasource()));
 
-            Assert.Equal(new[] { "Contacts Bert Jansen BusinessPhone", "Contacts Bert Jansen MobilePhone", "Contacts Eva Bakker HomePhone", "Suppliers Garage West CompanyMainPhone", "Tyres Frank Visser CarPhone" },
+            Assert.Equal(new[] { "Contacts Bert Jansen BusinessPhone", "Contacts Bert Jansen MobilePhone", "Contacts Eva Bakker HomePhone", "Contacts Garage Oost CompanyMainPhone", "Suppliers Garage West CompanyMainPhone", "Tyres Frank Visser CarPhone" },
                 records.Select(r => $"{r["FolderName"]} {r["DisplayName"]} {r["PhoneLabel"]}"));
+        }
+
+        [Fact]
+        public void AMailboxWithoutContactsGivesNoRecords()
+        {
+            writeMailbox();
+            var path = Environment.GetEnvironmentVariable("EWS_MAILBOX");
+            var mailbox = JObject.Parse(File.ReadAllText(path));
+            mailbox["Contacts"]["Contacts"] = new JArray();
+            mailbox["Contacts"]["Folders"] = new JArray();
+            File.WriteAllText(path, mailbox.ToString());
+
+            Assert.Empty(readAll(new ExchangeWebServicesDatasourceDelphiComDll()));
+            Assert.Empty(readAll(new ConvertIDatasourceToDelphiComDll(new ExchangeWebservicesSimpleDatasource())));
         }
 
         [Fact]

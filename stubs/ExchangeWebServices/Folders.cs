@@ -1,4 +1,5 @@
 // Stand-in for the EWS Managed API (not served by NuGet): folders and paged views over the mailbox file.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
@@ -14,6 +15,7 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         public PagedView(int PageSize)
         {
+            if (PageSize <= 0) throw new ArgumentException("The page size must be greater than zero.", nameof(PageSize));
             this.PageSize = PageSize;
         }
         public int PageSize { get; set; }

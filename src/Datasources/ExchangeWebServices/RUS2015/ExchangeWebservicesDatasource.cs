@@ -91,7 +91,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             {
                 int pageSize;
                 if(Portion >= 1000) { pageSize = 1000; } else { pageSize = Portion; }
-                pageSize = (_contactsFolder.TotalCount < pageSize) ? _contactsFolder.TotalCount : pageSize;
+                pageSize = (0 < _contactsFolder.TotalCount && _contactsFolder.TotalCount < pageSize) ? _contactsFolder.TotalCount : pageSize;
                 var view = new ItemView(pageSize);
                 view.Offset = _offset;
 
@@ -120,7 +120,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                                 var phoneNumber = contact.PhoneNumbers[(PhoneNumberKey)phoneLabel];
                                 if (!string.IsNullOrEmpty(contact.PhoneNumbers[(PhoneNumberKey)phoneLabel]))
                                 {
-                                    ExchangeContactPhoneRecord phoneRecord = new ExchangeContactPhoneRecord{ DisplayName = contact.CompleteName.FullName, FolderName = _contactsFolder.DisplayName, EntryId = hexEntryId, StoreId = _storeId, PhoneLabel = phoneLabel.ToString(), PhoneNumber = contact.PhoneNumbers[(PhoneNumberKey)phoneLabel], OwaUrl = owaUrl };
+                                    ExchangeContactPhoneRecord phoneRecord = new ExchangeContactPhoneRecord{ DisplayName = contact.CompleteName?.FullName ?? contact.CompanyName, FolderName = _contactsFolder.DisplayName, EntryId = hexEntryId, StoreId = _storeId, PhoneLabel = phoneLabel.ToString(), PhoneNumber = contact.PhoneNumbers[(PhoneNumberKey)phoneLabel], OwaUrl = owaUrl };
 
                                     _readContactPhoneRecords.Add(phoneRecord);
                                 }
@@ -171,7 +171,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             PropertyInfo[] properties = typeof(CompleteName).GetProperties();
             Array phoneNumberKeys = Enum.GetValues(typeof(PhoneNumberKey));
 
-            int pageSize = (_contactsFolder.TotalCount < 1000) ? _contactsFolder.TotalCount : 1000;
+            int pageSize = (0 < _contactsFolder.TotalCount && _contactsFolder.TotalCount < 1000) ? _contactsFolder.TotalCount : 1000;
             var view = new ItemView(pageSize);
             view.Offset = Offset;
 

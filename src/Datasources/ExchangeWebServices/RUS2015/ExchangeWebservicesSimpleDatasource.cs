@@ -79,8 +79,8 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 			_progress = 0;
 			_contactFoldersDone = false;
 			_contactFoldersEnumerator = (IEnumerator<Folder>)_contactFolders.GetEnumerator();
-			_contactFoldersEnumerator.MoveNext();
-			initializeFolder(_contactFoldersEnumerator.Current);
+			_contactFoldersDone = !_contactFoldersEnumerator.MoveNext();
+			if (!_contactFoldersDone) initializeFolder(_contactFoldersEnumerator.Current);
 		}
 
 		protected override IEnumerable<object> DatasourceReadNextData(int Portion)
