@@ -199,12 +199,12 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             FindFoldersResults findFolderResults = _service.FindFolders(Folder.Id, view);
             while (!taskCompleted)
             {
-                foreach (Folder ubFolders in findFolderResults.Folders)
+                foreach (Folder subFolder in findFolderResults.Folders)
                 {
-                    subFolders.Add(ubFolders);
-                    if (ubFolders.ChildFolderCount > 0)
+                    subFolders.Add(subFolder);
+                    if (subFolder.ChildFolderCount > 0)
                     {
-                        subFolders.AddRange(getSubFolders(ubFolders, pageSize));
+                        subFolders.AddRange(getSubFolders(subFolder, pageSize));
                     }
                 }
                 if (findFolderResults.NextPageOffset.HasValue)

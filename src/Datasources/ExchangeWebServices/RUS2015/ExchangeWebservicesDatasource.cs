@@ -200,21 +200,21 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
         private string getOWAURLFromContact(Contact contact)
         {
             ExchangeServerInfo serverInfo = _service.ServerInfo;
-            string _WebClientReadFormQueryString = string.Empty;
+            string webClientReadFormQueryString = string.Empty;
             string uniqueId = contact.Id.UniqueId;
             string owaReadAccessUrl = string.Empty;
             Contact contactOWA = Contact.Bind(_service, contact.Id);
             contactOWA.Load(new PropertySet(BasePropertySet.IdOnly, new PropertyDefinitionBase[] { ItemSchema.WebClientReadFormQueryString }));
             if (serverInfo.MajorVersion == 15 && serverInfo.MajorBuildNumber < 775 && serverInfo.MinorBuildNumber < 9)
             { 
-                _WebClientReadFormQueryString = String.Format("#viewmodel=_y.$Ep&ItemID={0}", HttpUtility.UrlEncode(uniqueId, System.Text.Encoding.UTF8));
+                webClientReadFormQueryString = String.Format("#viewmodel=_y.$Ep&ItemID={0}", HttpUtility.UrlEncode(uniqueId, System.Text.Encoding.UTF8));
             }
             else
             { 
-                _WebClientReadFormQueryString = contactOWA.WebClientReadFormQueryString;
+                webClientReadFormQueryString = contactOWA.WebClientReadFormQueryString;
             }
             Uri endpoint = _service.Url;
-            owaReadAccessUrl = String.Format("{0}://{1}/owa/{2}", endpoint.Scheme, endpoint.Host, _WebClientReadFormQueryString);
+            owaReadAccessUrl = String.Format("{0}://{1}/owa/{2}", endpoint.Scheme, endpoint.Host, webClientReadFormQueryString);
             fireLog(DatasourceLogLevel.Debug, $"owaReadAccessUrl={owaReadAccessUrl}");
             return owaReadAccessUrl;
         }
@@ -248,12 +248,12 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                     const string flagsHex = "00000000";
                     const string providerUidHex = "38A1BB1005E5101AA1BB08002B2A56C2";
                     const string versionHex = "0000";
-                    const string typeEmsmdbHex = "454D534D44422E444C4C00000000";
-                    const string typeMail = "00000000";
-                    const string dllFileNameHexUnicode = "1B55FA20AA6611CD9BC800AA002FC45A";
-                    const string padding = "0C000000";
+                    const string dllFileNameHex = "454D534D44422E444C4C00000000";
+                    const string wrappedFlagsHex = "00000000";
+                    const string wrappedProviderUidHex = "1B55FA20AA6611CD9BC800AA002FC45A";
+                    const string wrappedTypeHex = "0C000000";
 
-                    string storeObjectEntryIdString = flagsHex + providerUidHex + versionHex + typeEmsmdbHex + typeMail + dllFileNameHexUnicode + padding + StringToHex(rpcClientServer) + "00" + StringToHex(userDn) + "00";
+                    string storeObjectEntryIdString = flagsHex + providerUidHex + versionHex + dllFileNameHex + wrappedFlagsHex + wrappedProviderUidHex + wrappedTypeHex + StringToHex(rpcClientServer) + "00" + StringToHex(userDn) + "00";
                     storeObjectEntryId = storeObjectEntryIdString;
                 }
             }  catch (AutodiscoverLocalException ex) {
