@@ -95,11 +95,6 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
         {
             while (_contacts.Count < Portion && !_finishedDownloading)
             {
-
-                int itemsToDownload = Portion >= 1000 ? 1000 : Portion;
-
-                int itemsAvailableInFolder = _folder.TotalCount < itemsToDownload ? _folder.TotalCount : itemsToDownload;
-
                 ItemView.Offset = this._offset;
                 var results = _folder.FindItems(ItemView);
 
@@ -127,7 +122,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
         }
         protected string GetContactEntryId(Contact contact, ExtendedPropertyDefinition mapiEntryId)
         {
-            fireLog(DatasourceLogLevel.Usertrace, $"Retrieve contact mapiEntryId");
+            fireLog(DatasourceLogLevel.Usertrace, "Retrieve contact mapiEntryId");
             byte[] mapiPropertyEntryId = null;
             string HexEntryId = "";
             if (contact.TryGetProperty<byte[]>(mapiEntryId, out mapiPropertyEntryId))
@@ -164,7 +159,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
         }
         protected string GetStoreId(Contact contact)
         {
-            fireLog(DatasourceLogLevel.Usertrace, $"Retrieve contact StoreEntryId");
+            fireLog(DatasourceLogLevel.Usertrace, "Retrieve contact StoreEntryId");
             byte[] storeEntryId = null;
 
             string HexStoreId = "";
@@ -263,8 +258,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                     // It appears as if birdgehead is 0C000000. Not sure why but it is 0C000000, evident also with WCTS.
                     string v2IElsCNLength = "0C000000";
 
-                    string v2hex = v2MAPIFlags + v2EMSMDBProviderUID + v2WrapperVersion + v2WrappedFlags + v2WrappedType + v2WrappedStoreObjectType + v2IElsCNLength + stringToHex(rpcClientServer) + "00" + stringToHex(userDN) + "00";
-                    v2hexsid = v2hex;
+                    v2hexsid = v2MAPIFlags + v2EMSMDBProviderUID + v2WrapperVersion + v2WrappedFlags + v2WrappedType + v2WrappedStoreObjectType + v2IElsCNLength + stringToHex(rpcClientServer) + "00" + stringToHex(userDN) + "00";
                 }
             }
             catch (AutodiscoverLocalException AutodiscoverLocalException)
@@ -307,8 +301,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 
             foreach (char c in asciiString)
             {
-                int tmp = c;
-                hex += String.Format("{0:x2}", (unchecked((uint)Convert.ToUInt32(tmp.ToString()))));
+                hex += String.Format("{0:x2}", (int)c);
             }
             return hex;
         }

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Web;
 using BravaLor.Datasources.RUS2015;
 using BravaLor.Datasources.RUS2015.Exceptions;
@@ -60,7 +59,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 
         protected override IEnumerable<Support.DatasourceField> DatasourceAutoCreateFields()
         {
-            var result = new global::System.Collections.Generic.List<Support.DatasourceField>();
+            var result = new List<Support.DatasourceField>();
             result.Add(new Support.DatasourceField { FieldLabel = "DisplayName", FieldType = Support.DatasourceFieldType.Name, Identifier = "DisplayName" });
             result.Add(new Support.DatasourceField { FieldLabel = "StoreId", FieldType = Support.DatasourceFieldType.String, Identifier = "StoreId" });
             result.Add(new Support.DatasourceField { FieldLabel = "EntryId", FieldType = Support.DatasourceFieldType.String, Identifier = "EntryId" });
@@ -106,21 +105,20 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                 int i = _offset;
                 foreach (var item in listItem)
                 {
-                    if (item is Contact)
+                    if (item is Contact contact)
                     {
-                        var contact = (item as Contact);
                         var hexEntryId = getHexEntryId(contact, mapiExtPropDef);
                         fireLog(DatasourceLogLevel.Debug, "Retreive contact hexEntryId");
                         var owaUrl = getOWAURLFromContact(contact);
 
-                        foreach (var phoneLabel in Enum.GetValues(typeof(PhoneNumberKey)))
+                        foreach (PhoneNumberKey phoneLabel in Enum.GetValues(typeof(PhoneNumberKey)))
                         {
-                            if (contact.PhoneNumbers.Contains((PhoneNumberKey)phoneLabel))
+                            if (contact.PhoneNumbers.Contains(phoneLabel))
                             {
-                                var phoneNumber = contact.PhoneNumbers[(PhoneNumberKey)phoneLabel];
-                                if (!string.IsNullOrEmpty(contact.PhoneNumbers[(PhoneNumberKey)phoneLabel]))
+                                var phoneNumber = contact.PhoneNumbers[phoneLabel];
+                                if (!string.IsNullOrEmpty(phoneNumber))
                                 {
-                                    ExchangeContactPhoneRecord phoneRecord = new ExchangeContactPhoneRecord{ DisplayName = contact.CompleteName?.FullName ?? contact.CompanyName, FolderName = _contactsFolder.DisplayName, EntryId = hexEntryId, StoreId = _storeId, PhoneLabel = phoneLabel.ToString(), PhoneNumber = contact.PhoneNumbers[(PhoneNumberKey)phoneLabel], OwaUrl = owaUrl };
+                                    ExchangeContactPhoneRecord phoneRecord = new ExchangeContactPhoneRecord{ DisplayName = contact.CompleteName?.FullName ?? contact.CompanyName, FolderName = _contactsFolder.DisplayName, EntryId = hexEntryId, StoreId = _storeId, PhoneLabel = phoneLabel.ToString(), PhoneNumber = phoneNumber, OwaUrl = owaUrl };
 
                                     _readContactPhoneRecords.Add(phoneRecord);
                                 }
@@ -132,11 +130,11 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                         fireLog(DatasourceLogLevel.Warning, $"Item is a Contact, but a {item.GetType()}");
                     }
                     
-                    fireProgressInfo($"Read contact item", ++i, listItem.TotalCount);
+                    fireProgressInfo("Read contact item", ++i, listItem.TotalCount);
                 }
                 _moreAvailable = listItem.MoreAvailable;
                 if (_moreAvailable) _offset = listItem.NextPageOffset.Value;
-                fireProgressInfo($"Read from contacts folder", _offset, _contactsFolder.TotalCount);
+                fireProgressInfo("Read from contacts folder", _offset, _contactsFolder.TotalCount);
             } 
             int readContactPhoneRecordsCount = _readContactPhoneRecords.Count;
                         int requestedRecordsCount = Portion;
@@ -168,9 +166,6 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 
         private FindItemsResults<Item> readContactItems(int Offset)
         {
-            PropertyInfo[] properties = typeof(CompleteName).GetProperties();
-            Array phoneNumberKeys = Enum.GetValues(typeof(PhoneNumberKey));
-
             int pageSize = (0 < _contactsFolder.TotalCount && _contactsFolder.TotalCount < 1000) ? _contactsFolder.TotalCount : 1000;
             var view = new ItemView(pageSize);
             view.Offset = Offset;
@@ -253,8 +248,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                     const string wrappedProviderUidHex = "1B55FA20AA6611CD9BC800AA002FC45A";
                     const string wrappedTypeHex = "0C000000";
 
-                    string storeObjectEntryIdString = flagsHex + providerUidHex + versionHex + dllFileNameHex + wrappedFlagsHex + wrappedProviderUidHex + wrappedTypeHex + StringToHex(rpcClientServer) + "00" + StringToHex(userDn) + "00";
-                    storeObjectEntryId = storeObjectEntryIdString;
+                    storeObjectEntryId = flagsHex + providerUidHex + versionHex + dllFileNameHex + wrappedFlagsHex + wrappedProviderUidHex + wrappedTypeHex + StringToHex(rpcClientServer) + "00" + StringToHex(userDn) + "00";
                 }
             }  catch (AutodiscoverLocalException ex) {
                 storeObjectEntryId = "";
@@ -273,8 +267,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
             string strHex = "";
             foreach (char t in asciiString)
             {
-                int tmp = t;
-                strHex += string.Format("{0:x2}", Convert.ToUInt32(tmp.ToString()));
+                strHex += string.Format("{0:x2}", (int)t);
             }
             return strHex;
         }

@@ -55,7 +55,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 
 		protected override IEnumerable<Support.DatasourceField> DatasourceAutoCreateFields()
 		{
-			var result = new global::System.Collections.Generic.List<Support.DatasourceField>();
+			var result = new List<Support.DatasourceField>();
 			result.Add(new Support.DatasourceField { FieldLabel = "DisplayName", FieldType = Support.DatasourceFieldType.Name, Identifier = "DisplayName" });
 			result.Add(new Support.DatasourceField { FieldLabel = "FolderName", FieldType = Support.DatasourceFieldType.String, Identifier = "FolderName" });
 			result.Add(new Support.DatasourceField { FieldLabel = "StoreId", FieldType = Support.DatasourceFieldType.String, Identifier = "StoreId" });
@@ -77,8 +77,7 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
 			_data = new List<ExchangeContactPhoneRecord>();
 			_itemView = createContactItemView();
 			_progress = 0;
-			_contactFoldersDone = false;
-			_contactFoldersEnumerator = (IEnumerator<Folder>)_contactFolders.GetEnumerator();
+			_contactFoldersEnumerator = _contactFolders.GetEnumerator();
 			_contactFoldersDone = !_contactFoldersEnumerator.MoveNext();
 			if (!_contactFoldersDone) initializeFolder(_contactFoldersEnumerator.Current);
 		}
