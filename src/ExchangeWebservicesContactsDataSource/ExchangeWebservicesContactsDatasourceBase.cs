@@ -261,13 +261,13 @@ namespace BravaLor.Datasources.ExchangeWebServices.RUS2015
                     v2hexsid = v2MAPIFlags + v2EMSMDBProviderUID + v2WrapperVersion + v2WrappedFlags + v2WrappedType + v2WrappedStoreObjectType + v2IElsCNLength + stringToHex(rpcClientServer) + "00" + stringToHex(userDN) + "00";
                 }
             }
-            catch (AutodiscoverLocalException AutodiscoverLocalException)
+            catch (AutodiscoverLocalException ex)
             {
-                fireLog(DatasourceLogLevel.Info, "AutodiscoverLocalException in getStoreId() Message=" + AutodiscoverLocalException.Message);
+                fireLog(DatasourceLogLevel.Info, "AutodiscoverLocalException in getStoreId() Message=" + ex.Message);
             }
-            catch (Exception Exception)
+            catch (Exception ex)
             {
-                fireLog(DatasourceLogLevel.Info, "Exception in getStoreId() Message=" + Exception.Message);
+                fireLog(DatasourceLogLevel.Info, "Exception in getStoreId() Message=" + ex.Message);
             }
             return v2hexsid;
         }
